@@ -19,7 +19,7 @@ namespace ZalteVan.COMMIFNet.Tests
             COMMIF.ChangeMode(Mode.COMMIF);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             COMMIF.ChangeMode(Mode.COMMIF).Close();
         }
