@@ -147,6 +147,8 @@ namespace ZalteVan.COMMIFNet
 
 		internal void TraceSDA(string method, EarType ear, byte[] outdata, byte[] indata, int preamblelen, int totallen)
 		{
+			if (!commSwitch.Enabled)
+				return;
 			// Frames with a 24-bit preamble are logged as a 3-byte preamble plus data. Shorter
 			// frames are logged as raw bytes.
 			if (preamblelen >= 24) {
@@ -173,21 +175,29 @@ namespace ZalteVan.COMMIFNet
 		
 		internal void TraceSetI2CDevAddr(byte address)
 		{
+			if (!commSwitch.Enabled)
+				return;
 			Trace.Write("Address: " + address.ToString(), "SetI2CDevAddr");
 		}
 		
 		internal void TraceSetI2CSlowMode(bool enabled)
 		{
+			if (!commSwitch.Enabled)
+				return;
 			Trace.Write("Enabled: " + enabled.ToString(), "SetI2CSlowMode");
 		}
 		
 		internal void TraceSetI2CTimeout(int timeoutInMs)
 		{
+			if (!commSwitch.Enabled)
+				return;
 			Trace.Write("Timeout: " + timeoutInMs.ToString(), "SetI2CTimeout");
 		}
 		
 		internal void TraceI2C(string method, EarType ear, byte[] data, int nbytes)
 		{
+			if (!commSwitch.Enabled)
+				return;
 			Trace.Write("Data: ", method);
 			TraceArray(data, 0);
 			Trace.WriteLine("");
@@ -198,7 +208,7 @@ namespace ZalteVan.COMMIFNet
 		/// </summary>
 		private void TraceArray(byte[] data, int startindex)
 		{
-			var endindex = 0;
+			var endindex = startindex - 1;
 			for (int i = data.Length - 1; i >= startindex; i += -1) {
 				if (data[i] != 0) {
 					endindex = i;

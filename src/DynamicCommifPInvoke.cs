@@ -307,12 +307,12 @@ namespace ZalteVan.COMMIFNet
             // inBuilder now holds the Out attribute built just above, despite its name.
             pb.SetCustomAttribute(inBuilder);
 
-            // The stub is declared with an int followed by a by-reference int.
+            // The stub takes one by-reference int, as the export does.
             meth = mb.DefinePInvokeMethod("GetLastProgrammerError", dllname,
                 MethodAttributes.Public | MethodAttributes.Static |
                 MethodAttributes.PinvokeImpl,
                 CallingConventions.Standard,
-                typeof(int), new Type[] { typeof(int), Type.GetType("System.Int32&") },
+                typeof(int), new Type[] { Type.GetType("System.Int32&") },
                 CallingConvention.Winapi, CharSet.Ansi);
             meth.DefineParameter(1, ParameterAttributes.Out, "error");
 

@@ -156,9 +156,8 @@ comm.WriteI2C(outdata, 5);
 			
 			if (comm.CRCEnabled) 
 			{
-				// The CRC offset here comes from the data bytes alone, while the frame length
-				// above used the header as well.
-				comm.CRCGenerator.AddCRC(outdata, GetCRCOffset(dataLengthInBytes));
+				// The CRC goes in the frame's last two bytes.
+				comm.CRCGenerator.AddCRC(outdata, length - 2);
 			}
 			
 			comm.WriteI2C(outdata, length);
@@ -187,7 +186,7 @@ comm.WriteI2C(outdata, 5);
 			byte[] outdata = bitvector.ToArray();
 			
 			if (comm.CRCEnabled) {
-				comm.CRCGenerator.AddCRC(outdata, GetCRCOffset(dataLengthInBytes));
+				comm.CRCGenerator.AddCRC(outdata, length - 2);
 			}
 			
 			comm.WriteI2C(outdata, length);

@@ -105,8 +105,8 @@ tempdata = comm.WriteSDA(outdata, 24, 40);
 				{
 					tempdata = comm.ReadSDA(outdata, 24, 24);
 				}
-				// Counts only the 3 preamble bytes, even when CRC bytes are sent as well.
-				comm.NumberOfBytesTransferred += 3;		
+				// Counts the bytes sent: the preamble and, with CRC, its CRC.
+				comm.NumberOfBytesTransferred += comm.CRCEnabled ? 5 : 3;		
 				CheckSDAIncomingPreambleAndCRC(tempdata);
 			}
 			

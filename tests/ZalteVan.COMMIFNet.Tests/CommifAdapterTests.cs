@@ -55,6 +55,27 @@ namespace ZalteVan.COMMIFNet.Tests
             Assert.Equal(hardware, adapter.ReadHardwareCommand(2, 16));
         }
 
+        [Fact]
+        public void ShortI2CWritesCarryTheirCrcInTheFramesLastBytes()
+        {
+            CommifAdapter adapter = OpenAdapter(CommProtocol.I2C, true);
+            adapter.WhichChip();
+            adapter.WriteFirmwareCommand(0x0321, new byte[] { 0x42 }, 8, false, 0);
+            adapter.WriteHardwareCommand(3, new byte[] { 0x5A, 0xC3, 0x3C }, 24);
+
+            Assert.Equal(new byte[] { 0x42 }, adapter.ReadFirmwareCommand(0x0321, 8, false));
+            Assert.Equal(new byte[] { 0x5A, 0xC3, 0x3C }, adapter.ReadHardwareCommand(3, 24));
+        }
+
+        [Fact]
+        public void AnSDAFirmwareReadCountsTheCrcBytesItSends()
+        {
+            CommifAdapter adapter = OpenAdapter(CommProtocol.SDA, true);
+            long before = adapter.NumberOfBytesTransferred;
+            adapter.ReadFirmwareCommand(0x0123, 32, false);
+            Assert.Equal(5 + 37, adapter.NumberOfBytesTransferred - before);
+        }
+
         [Theory]
         [InlineData(CommProtocol.SDA)]
         [InlineData(CommProtocol.I2C)]

@@ -59,6 +59,16 @@ namespace ZalteVan.COMMIFNet.Tests
         }
 
         [Fact]
+        public void AnAlternateDllReportsTheBoxsError()
+        {
+            COMMIF driver = COMMIF.LoadCommifDll(StandInDriverPath);
+            driver.SelectProgrammer(ProgrammerType.Microcard);
+            driver.Open();
+            ProgrammerException tooLong = Assert.Throws<ProgrammerException>(() => driver.ReadSDA(EarType.Left, new byte[100], 24, 800));
+            Assert.Equal(7, ((COMMIFException)tooLong.InnerException).ProgrammerErrorCode);
+        }
+
+        [Fact]
         public void ChangeModeToAlternateDllWithoutADllKeepsTheMode()
         {
             FieldInfo instances = typeof(COMMIF).GetField("m_COMMIFInstances", BindingFlags.NonPublic | BindingFlags.Static);
