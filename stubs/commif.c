@@ -358,7 +358,7 @@ int SetI2CTimeout(int ms) { timeout_ms = ms; return OK; }
 
 int HIPRO_SetPin5Voltage(short voltage) { (void)voltage; NEEDS_OPEN; return OK; }
 int GU_GetNumberOfProgrammers(int *progs) { *progs = 1; return OK; }
-int GU_SelectProgrammer(int prog) { return prog == 0 ? OK : ERR_INVALID_ARGUMENT; }
+int GU_SelectProgrammer(int prog) { (void)prog; return OK; }
 int GU_GetSerialNumber(int *serialno) { NEEDS_OPEN; *serialno = 10001; return OK; }
 int GU_GetDSPProgrammerVersion(int *version) { *version = 3; return OK; }
 int NL_ExternalLogin(uint8_t handle) { (void)handle; NEEDS_OPEN; return OK; }

@@ -39,6 +39,7 @@ namespace ZalteVan.Debugger
         /// </summary>
         private const ulong ClocksPerByte = 1024;
 
+        private string program;
         private bool started;
         private bool ran;
         private ulong busyClocks;
@@ -50,7 +51,6 @@ namespace ZalteVan.Debugger
 
         public EEPROMModel EEPROMModel { get; set; }
         public bool LoadEncryptedFirmware { get; set; }
-        public string Program { get; private set; }
         public ulong Clock { get; private set; }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace ZalteVan.Debugger
 
         public void SetProgram(string fileName)
         {
-            Program = fileName;
+            program = fileName;
             if (!File.Exists(fileName))
             {
                 ErrorReport.Pending = new FileNotFoundException("The firmware file was not found.", fileName);
