@@ -135,7 +135,6 @@ namespace ZalteVan.COMMIFNet
 			}
 			CurrentIDWord = id;
 			// The SDA reply carries the ID bit-reversed.
-			CurrentFlippedIDWord = 0;
 			for (int i = 0; i < 8; i++) {
 				CurrentFlippedIDWord |= (id >> i & 1) << (7 - i);
 			}

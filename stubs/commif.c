@@ -160,6 +160,7 @@ int chip_sda(int ear, const uint8_t *out, uint8_t *in, int totallen)
         return ERR_INVALID_ARGUMENT;
     memset(in, 0, n);
     if (bad) {
+        /* refused: only the status byte tells of it */
     } else if (w & 0x80000) {
         read_register(c, w & 0xF, in + 3, body - 3);
     } else if (w & 0x10000) {
