@@ -565,7 +565,8 @@ namespace ZalteVan.COMMIFNet
             {
                 if (isOpen)
                 {
-                    Close();
+                    // Ends the session but keeps DebuggerCore, which Close would null.
+                    EndDebugSession();
                 }
                 // Stays false until the firmware reports Completed, so a failed start leaves the
                 // interface unusable for I/O.

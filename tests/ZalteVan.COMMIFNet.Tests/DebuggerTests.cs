@@ -40,6 +40,7 @@ namespace ZalteVan.COMMIFNet.Tests
             adapter.Protocol = protocol;
             adapter.CommifInstance.SelectProgrammer(ProgrammerType.HiPro);
             adapter.OpenProgrammerWithDefaults();
+            adapter.OpenProgrammerWithDefaults();
             Assert.Equal((int)KnownChipIds.Paragon, adapter.WhichChip().ChipId);
 
             byte[] data = { 0x0F, 0x1E, 0x2D };
