@@ -222,7 +222,7 @@ namespace ZalteVan.COMMIFNet
 				}
 
 				if (endindex < data.Length - 1) {
-					Trace.WriteLine(string.Format("{0}:0 ...", endindex + 1));
+					Trace.WriteLine(string.Format("{0}:0 ...", endindex + 1 - startindex));
 				} else {
 					Trace.WriteLine("");
 				}

@@ -200,17 +200,21 @@ comm.WriteI2C(outdata, 5);
 		
 		/// <summary>
 		/// Checking is turned off during the read-back so the nested read does not check again. It
-		/// is turned back on before either throw, so it stays on.
+		/// is turned back on even when the read throws, so it stays on.
 		/// </summary>
 		private void CheckExtControlRegister()
 		{
 			comm.EnableI2CChecking = false;
-			byte[] indata = ReadHardwareCommand(1, 20);
+			byte[] indata;
+			try {
+				indata = ReadHardwareCommand(1, 20);
+			} finally {
+				comm.EnableI2CChecking = true;
+			}
 			// Rebuilds the 8-bit ID from the low 2 bits of byte 0 and the high 6 bits of byte 1.
 			int newIndentifier = (indata[0] & 3) << 6 | indata[1] >> 2;
 			int d2mode = indata[2] >> 5 & 1;
 			int reset = indata[2] >> 4 & 1;
-			comm.EnableI2CChecking = true;
 			
 			if (newIndentifier != comm.CurrentIDWord && comm.CurrentIDWord > 0) 
 			{
