@@ -22,7 +22,7 @@ namespace ZalteVan.COMMIFNet
 				// The CRC follows the data area rounded up to 3, 35, 67 or 259 bytes. For example,
 				// 10 data bytes give 35 + 2 = 37.
 				length = GetCRCOffset(dataLengthInBytes) + 2;
-}			
+			}
 			else
 			{
 				length = dataLengthInBytes;
@@ -43,12 +43,13 @@ namespace ZalteVan.COMMIFNet
 				if( comm.CRCEnabled)
 				{
 					comm.CRCGenerator.AddCRC(outdata, 3);
-comm.WriteI2C(outdata, 5);
-					comm.NumberOfBytesTransferred += 5;}				
+					comm.WriteI2C(outdata, 5);
+					comm.NumberOfBytesTransferred += 5;
+				}
 				else
 				{
 					comm.WriteI2C(new byte[]{outdata[0]}, 1);
-comm.NumberOfBytesTransferred += 1;
+					comm.NumberOfBytesTransferred += 1;
 				}
 			}
 			// Reads only the plain data bytes, without CRC, whatever length was checked above.
@@ -71,8 +72,9 @@ comm.NumberOfBytesTransferred += 1;
 				if( comm.CRCEnabled)
 				{
 					comm.CRCGenerator.AddCRC(outdata, 3);
-comm.WriteI2C(outdata, 5);
-					comm.NumberOfBytesTransferred += 5;}				
+					comm.WriteI2C(outdata, 5);
+					comm.NumberOfBytesTransferred += 5;
+				}
 				else
 				{
 					comm.WriteI2C(outdata, 3);
@@ -172,7 +174,7 @@ comm.WriteI2C(outdata, 5);
 			if(comm.CRCEnabled )
 			{
 				length = GetCRCOffset(length) + 2;
-}			
+			}
 			if (length > comm.MaxDataLength) {
 				throw new InvalidOperationException("Requested write is longer than the maximum data length.");
 			}

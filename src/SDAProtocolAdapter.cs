@@ -31,7 +31,7 @@ namespace ZalteVan.COMMIFNet
 				// Adds room for the 16-bit CRC after the padded frame. For example, a 100-bit read
 				// becomes 280 + 16 = 296 bits, or 37 bytes.
 				actualTotalLengthInBits = totalLengthInBits + 16;
-}			
+			}
 			else
 			{
 				actualTotalLengthInBits = totalLengthInBits;
@@ -56,11 +56,12 @@ namespace ZalteVan.COMMIFNet
 			if( comm.CRCEnabled)
 			{
 				comm.CRCGenerator.AddCRC(outdata, dataByteIndex);
-indata = comm.ReadSDA(outdata, 24, actualTotalLengthInBits);
+				indata = comm.ReadSDA(outdata, 24, actualTotalLengthInBits);
 				if (!skipCrcCheck && ! comm.DisableIncomingCRCChecking) 
 				{
 					comm.CRCGenerator.CheckCRC(indata, dataByteIndex);
-				}}			
+				}
+			}
 			else
 			{
 				indata = comm.ReadSDA(outdata, 24, actualTotalLengthInBits);
@@ -96,11 +97,12 @@ indata = comm.ReadSDA(outdata, 24, actualTotalLengthInBits);
 				if( comm.CRCEnabled)
 				{
 					comm.CRCGenerator.AddCRC(outdata, 3);
-tempdata = comm.WriteSDA(outdata, 24, 40);
+					tempdata = comm.WriteSDA(outdata, 24, 40);
 					if (! comm.DisableIncomingCRCChecking) 
 					{
 						comm.CRCGenerator.CheckCRC(tempdata, 3);
-					}}				
+					}
+				}
 				else
 				{
 					tempdata = comm.ReadSDA(outdata, 24, 24);
@@ -133,7 +135,7 @@ tempdata = comm.WriteSDA(outdata, 24, 40);
 			if( comm.CRCEnabled)
 			{
 				actualTotalLengthInBits = totalLengthInBits + 16;
-}			
+			}
 			else
 			{
 				actualTotalLengthInBits = totalLengthInBits;
@@ -161,11 +163,12 @@ tempdata = comm.WriteSDA(outdata, 24, 40);
 			if( comm.CRCEnabled)
 			{
 				comm.CRCGenerator.AddCRC(outdata, dataByteIndex);
-indata = comm.WriteSDA(outdata, 24, actualTotalLengthInBits);
+				indata = comm.WriteSDA(outdata, 24, actualTotalLengthInBits);
 				if (! comm.DisableIncomingCRCChecking) 
 				{
 					comm.CRCGenerator.CheckCRC(indata, dataByteIndex);
-				}}
+				}
+			}
 			else
 			{
 				indata = comm.WriteSDA(outdata, 24, actualTotalLengthInBits);
