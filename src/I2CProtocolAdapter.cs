@@ -214,11 +214,11 @@ namespace ZalteVan.COMMIFNet
 				comm.EnableI2CChecking = true;
 			}
 			// Rebuilds the 8-bit ID from the low 2 bits of byte 0 and the high 6 bits of byte 1.
-			int newIndentifier = (indata[0] & 3) << 6 | indata[1] >> 2;
+			int newIdentifier = (indata[0] & 3) << 6 | indata[1] >> 2;
 			int d2mode = indata[2] >> 5 & 1;
 			int reset = indata[2] >> 4 & 1;
 			
-			if (newIndentifier != comm.CurrentIDWord && comm.CurrentIDWord > 0) 
+			if (newIdentifier != comm.CurrentIDWord && comm.CurrentIDWord > 0) 
 			{
 				throw new DeviceException("The connected device has changed.");
 			}
