@@ -121,7 +121,7 @@ namespace ZalteVan.COMMIFNet
                 string msg;
                 // Code 1000 wraps a lower-level programming-box error, so that error's number and
                 // text are queried and put in the message.
-                if (rval == 1000)
+                if (rval == (int)Exceptions.errCommCommunicationsError)
                 {
                     int progerror;
                     this.GetLastProgrammerError_int(out progerror);
