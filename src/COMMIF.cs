@@ -36,7 +36,7 @@ namespace ZalteVan.COMMIFNet
 		public static COMMIF CurrentInstance
 		{
 			get {
-				if ((m_COMMIFInstances[(int)m_CurrentMode] == null)) {
+				if (m_COMMIFInstances[(int)m_CurrentMode] == null) {
 					switch (m_CurrentMode) {
 						case Mode.COMMIF:
 							m_COMMIFInstances[(int)m_CurrentMode] = new StaticCommifPInvoke();
@@ -209,7 +209,7 @@ namespace ZalteVan.COMMIFNet
 		private void TraceArray(byte[] data, int startindex)
 		{
 			var endindex = startindex - 1;
-			for (int i = data.Length - 1; i >= startindex; i += -1) {
+			for (int i = data.Length - 1; i >= startindex; i--) {
 				if (data[i] != 0) {
 					endindex = i;
 					break;

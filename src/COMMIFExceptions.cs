@@ -51,7 +51,7 @@ namespace ZalteVan.COMMIFNet
         }
         public DeviceException(string message) : base(message)
         {
-            this.HResult = unchecked((int)0x800703ED);;
+            this.HResult = unchecked((int)0x800703ED);
         }
     }
 
@@ -74,11 +74,11 @@ namespace ZalteVan.COMMIFNet
         {
             // 0x800703EF marks programming-box errors, kept apart from device errors so callers
             // can tell the box from the chip.
-            this.HResult = unchecked((int)0x800703EF);;
+            this.HResult = unchecked((int)0x800703EF);
         }
         public ProgrammerException(string message) : base(message)
         {
-            this.HResult = unchecked((int)0x800703EF);;
+            this.HResult = unchecked((int)0x800703EF);
         }
     }
 
@@ -104,7 +104,7 @@ namespace ZalteVan.COMMIFNet
         }
         public InstallationException(string message, System.Exception innerex) : base(message, innerex)
         {
-            this.HResult = unchecked((int)0x800703EE);;
+            this.HResult = unchecked((int)0x800703EE);
         }
     }
 }
