@@ -79,8 +79,7 @@ namespace ZalteVan.COMMIFNet
                     // first, we used to path to ZalteVan.Debugger.Core.dll to get the enum
                     string debuggerCorePath = Path.Combine(guideRoot, @"bin\ZalteVan.Debugger.Core.dll");
                     Assembly debuggerAssy = Assembly.LoadFrom(debuggerCorePath);
-                    Type eepromEnum = null;
-                    eepromEnum = debuggerAssy.GetType("ZalteVan.Debugger.EEPROMModel");
+                    Type eepromEnum = debuggerAssy.GetType("ZalteVan.Debugger.EEPROMModel");
                     // in newer builds, the enum is in ZalteVan.RegmapDB
                     if (eepromEnum == null)
                     {
