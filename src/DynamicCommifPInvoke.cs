@@ -284,10 +284,10 @@ namespace ZalteVan.COMMIFNet
             // DefinePInvokeMethod has no parameter for per-argument marshalling. BStr overrides
             // the Ansi CharSet for this one argument.
             ConstructorInfo ci = typeof(InAttribute).GetConstructor(new Type[0]);
-            CustomAttributeBuilder inBuilder = new CustomAttributeBuilder(ci, new object[0]);
+            CustomAttributeBuilder attributeBuilder = new CustomAttributeBuilder(ci, new object[0]);
             ConstructorInfo marshalAsc = typeof(MarshalAsAttribute).GetConstructor(new Type[] { typeof(UnmanagedType) });
             CustomAttributeBuilder marshalAsBuilder = new CustomAttributeBuilder(marshalAsc, new object[] { UnmanagedType.BStr });
-            pb.SetCustomAttribute(inBuilder);
+            pb.SetCustomAttribute(attributeBuilder);
             pb.SetCustomAttribute(marshalAsBuilder);
 
             // The message goes into a caller-supplied StringBuilder. The caller must give it
@@ -303,9 +303,8 @@ namespace ZalteVan.COMMIFNet
             // An Out attribute on the StringBuilder parameter lets the text written by native code
             // come back into the managed builder.
             ci = typeof(OutAttribute).GetConstructor(new Type[0]);
-            inBuilder = new CustomAttributeBuilder(ci, new object[0]);
-            // inBuilder now holds the Out attribute built just above, despite its name.
-            pb.SetCustomAttribute(inBuilder);
+            attributeBuilder = new CustomAttributeBuilder(ci, new object[0]);
+            pb.SetCustomAttribute(attributeBuilder);
 
             // The stub takes one by-reference int, as the export does.
             meth = mb.DefinePInvokeMethod("GetLastProgrammerError", dllname,
@@ -346,7 +345,7 @@ namespace ZalteVan.COMMIFNet
             pb = meth.DefineParameter(1, ParameterAttributes.In, "msg");
             // This reuses the Out attribute builder from GetErrorString, so the version text is
             // copied back into msg.
-            pb.SetCustomAttribute(inBuilder);
+            pb.SetCustomAttribute(attributeBuilder);
 
             meth = mb.DefinePInvokeMethod("IsProgrammerSupported", dllname,
               MethodAttributes.Public | MethodAttributes.Static |
