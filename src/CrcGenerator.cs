@@ -79,8 +79,8 @@ namespace ZalteVan.COMMIFNet
         public void CheckCRC(byte[] indata, int n)
         {
             // verify the result
-            ushort remainder2 = GenerateCRC(indata, n + 2);
-            if (remainder2 != 0)
+            ushort remainder = GenerateCRC(indata, n + 2);
+            if (remainder != 0)
             {
                 throw new DeviceException("The CRC returning from the device failed.  The data may have been corrupted.");
             }
